@@ -62,7 +62,7 @@ namespace Artisan_Mastery
         /// The fields of this class are read by name through reflection by a configuration manager,
         /// which is why they are marked as used implicitly even though no code here reads them.
         /// </summary>
-        private class ConfigurationManagerAttributes
+        internal class ConfigurationManagerAttributes
         {
             [UsedImplicitly] public int? Order;
             [UsedImplicitly] public bool? Browsable;
@@ -1162,7 +1162,7 @@ namespace Artisan_Mastery
             // Serpents drop 1 to 4 ropes with a 0.5 chance, which means about half of all kills
             // drop any.
             wt.DropsFrom.Add("Serpent", 0.5f, 1, 4, true);
-            wt.Trade.Trader = Trader.Haldor;
+            wt.Trade.Trader = ItemManager.Trader.Haldor;
             wt.Trade.Price = 40;
             // The trader lists the rope only once the "defeated_eikthyr" global key is set in the
             // world.
@@ -1445,7 +1445,7 @@ namespace Artisan_Mastery
                 shmop.Prefab, PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
             var shmoq = new Item("artisan_mastery", "ShipParrot_DO");
-            shmoq.Trade.Trader = Trader.Haldor;
+            shmoq.Trade.Trader = ItemManager.Trader.Haldor;
             shmoq.Trade.Price = 250;
             shmoq.Trade.RequiredGlobalKey = "defeated_eikthyr";
             shmoq.CraftAmount = 1;

@@ -238,7 +238,7 @@ namespace Artisan_Mastery
             // for example when the upgrade is removed.
             if (_ship && _ship.gameObject.activeInHierarchy && _nview && _nview.IsValid())
             {
-                NavigationMarkTracker.StopTrackingIfThisShip(_nview, replicateToShip: true);
+                NavigationMarkTracker.StopTrackingIfThisShip(_nview, clearPersistence: true);
             }
 
             if (_indicator && _indicator.activeSelf)
@@ -338,7 +338,7 @@ namespace Artisan_Mastery
             // can lag behind by up to 0.5 s.
             if (NavigationMarkTracker.IsTrackingThisShip(_nview))
             {
-                NavigationMarkTracker.StopTracking(replicateToShip: true);
+                NavigationMarkTracker.StopTracking(clearPersistence: true);
                 PlayFxNetworked(DisableFxPrefabName);
             }
             else

@@ -51,7 +51,7 @@ namespace Artisan_Mastery
                 return;
 
             z.Set("navigation_mark_active", false);
-            NavigationMarkTracker.StopTrackingIfShipId(shipId, replicateToShip: true);
+            NavigationMarkTracker.StopTrackingIfShipId(shipId, clearPersistence: true);
         }
     }
 }

@@ -19,7 +19,7 @@ public class ShipRemovePropsButton : MonoBehaviour, Hoverable, Interactable
         controller = GetComponentInParent<ShipRemovePropsController>();
         if (controller == null)
         {
-            ShipRemovePropsDevLog.Warn("[ShipRemoveProps] RemoveProps button could not find controller");
+            DevLog.Warn("[ShipRemoveProps] RemoveProps button could not find controller");
         }
     }
 

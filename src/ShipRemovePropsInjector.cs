@@ -33,13 +33,13 @@ public static class ShipRemovePropsInjector
         if (controller == null)
         {
             controller = __instance.gameObject.AddComponent<ShipRemovePropsController>();
-            ShipRemovePropsDevLog.Log("[ShipRemoveProps] Controller injected into ShipGalleon_DO");
+            DevLog.Log("[ShipRemoveProps] Controller injected into ShipGalleon_DO");
         }
 
         Transform button = __instance.transform.Find(RemoveButtonPath);
         if (button == null)
         {
-            ShipRemovePropsDevLog.Warn("[ShipRemoveProps] RemoveProps button not found at Interactive/UpgradeTable/RemoveProps");
+            DevLog.Warn("[ShipRemoveProps] RemoveProps button not found at Interactive/UpgradeTable/RemoveProps");
             // The saved state is still applied without a button; only the in-game toggle is lost.
             controller.ApplyState();
             return;
@@ -48,7 +48,7 @@ public static class ShipRemovePropsInjector
         if (button.GetComponent<ShipRemovePropsButton>() == null)
         {
             button.gameObject.AddComponent<ShipRemovePropsButton>();
-            ShipRemovePropsDevLog.Log("[ShipRemoveProps] RemoveProps button component injected");
+            DevLog.Log("[ShipRemoveProps] RemoveProps button component injected");
         }
 
         controller.ApplyState();

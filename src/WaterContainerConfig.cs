@@ -476,7 +476,7 @@ ShipRepairKitSmall_DO,1,1,8
 
                 LootTable = _config.Bind(sectionName, "Loot Table", defaultLoot,
                     new ConfigDescription("Format per line:\nItemPrefab,StackMin,StackMax,Weight", null,
-                        new ConfigurationManagerAttributes
+                        new Artisan_MasteryPlugin.ConfigurationManagerAttributes
                         {
                             Order = 10,
                             CustomDrawer = DrawLootTable
@@ -511,7 +511,7 @@ ShipRepairKitSmall_DO,1,1,8
             return _config.Bind(section, key, defaultValue, new ConfigDescription(
                 description,
                 null,
-                new ConfigurationManagerAttributes { Order = order }));
+                new Artisan_MasteryPlugin.ConfigurationManagerAttributes { Order = order }));
         }
 
         /// <summary>
