@@ -59,5 +59,8 @@ namespace Tests
             }
             return current.gameObject;
         }
+
+        /// <summary>The component on the object, added if it is not there yet.</summary>
+        public static T Ensure<T>(GameObject go) where T : Component => go.GetComponent<T>() ?? go.AddComponent<T>();
     }
 }
