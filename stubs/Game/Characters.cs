@@ -361,7 +361,7 @@ public class HitData
     }
 }
 
-/// <summary>One swing of a melee weapon: finds the characters in reach and hits them.</summary>
+/// <summary>One swing of a melee weapon: finds the characters and objects in reach and hits them.</summary>
 public class Attack
 {
     public float m_attackRange = 2f;
@@ -390,13 +390,19 @@ public class Attack
             if (!BaseAI.IsEnemy(m_character, target) && !m_character.IsPVPEnabled()) continue;
             AddHitPoint(hits, target.gameObject, target.transform.position);
         }
+        // Objects in reach that are no character (rocks, trees) are hit too.
+        var colliders = new Collider[64];
+        int count = Physics.OverlapSphereNonAlloc(center, m_attackRange, colliders, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < count; i++)
+            if (colliders[i].GetComponentInParent<Character>() == null) AddHitPoint(hits, colliders[i].gameObject, colliders[i].ClosestPoint(center));
         foreach (GameObject go in hits)
         {
-            Character target = go.GetComponent<Character>();
-            if (target == null) continue;
             var hit = new HitData { m_damage = 10f, m_point = go.transform.position, m_hitType = HitData.HitType.PlayerHit, m_statusEffectHash = m_weapon.m_shared.m_attackStatusEffect != null ? m_weapon.m_shared.m_attackStatusEffect.NameHash() : 0 };
             hit.SetAttacker(m_character);
-            target.Damage(hit);
+            Character target = go.GetComponent<Character>();
+            Destructible destructible = go.GetComponent<Destructible>();
+            if (target != null) target.Damage(hit);
+            else if (destructible != null) destructible.Damage(hit);
         }
     }
 
