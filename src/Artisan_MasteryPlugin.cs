@@ -166,6 +166,7 @@ namespace Artisan_Mastery
             // server syncs apply without a SettingChanged handler.
             CannonFireConfig.SetUseOwnerHook(() => _cannonUseOwner.Value == Toggle.On);
 
+            ContentDisableSystem.RegisterGroups((group, name, value, description) => config(group, name, value, description));
             WaterContainerConfig.Init(Config, ConfigSync);
             Artisan_MasteryLogger.LogInfo("[WaterContainers] Config bound (WaterContainerConfig.Init done).");
 

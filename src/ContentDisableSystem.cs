@@ -223,7 +223,7 @@ internal static class ContentDisableSystem
         "ArmorMinerChest_DO",
         "ArmorMinerLegs_DO",
         "ArmorMinerHelmet_DO",
-        "ArmorMinerBag_DO",
+        "ArmorMinerCape_DO",
         "ArmorMinerBelt_DO",
         "PickaxeDualMinerBronze_DO",
         "PickaxeDualMinerIron_DO",

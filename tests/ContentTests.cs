@@ -1,0 +1,157 @@
+using System.IO;
+using System.Linq;
+using Artisan_Mastery;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Host")]
+    public class ContentTests
+    {
+        private static readonly string[] CompanionPieces =
+        {
+            "PieceHolderSpiritTotem_DO", "PieceHolderSpiritMushroom_DO", "PieceHolderSpiritDeath_DO", "PieceHolderSpiritFrost_DO",
+            "PieceHolderSpiritFire_DO", "PieceHolderSpiritStone_DO", "PieceHolderSpiritWind_DO", "PieceHolderSpiritLight_DO",
+            "PieceHolderSpiritStorm_DO", "PieceHolderSpiritBlood_DO", "PieceTotemTikiWise_DO", "PieceTotemTikiMocking_DO", "PieceTotemTikiFierce_DO",
+        };
+
+        private readonly HostFixture _host;
+
+        public ContentTests(HostFixture host)
+        {
+            _host = host;
+        }
+
+        private static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+
+        private static Recipe RecipeFor(string item) => ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.name == item);
+
+        private static CraftingStation Station(string name) => ZNetScene.instance.GetPrefab(name).GetComponent<CraftingStation>();
+
+        /// <summary>Loads the world's object database again, as the game does when a world starts.</summary>
+        private static ObjectDB ReloadObjectDB()
+        {
+            ObjectDB old = ObjectDB.instance;
+            var go = new GameObject("ObjectDB");
+            go.SetActive(false);
+            go.AddComponent<ObjectDB>().m_items.AddRange(old.m_items);
+            go.SetActive(true);
+            Object.Destroy(old.gameObject);
+            return ObjectDB.instance;
+        }
+
+        private ConfigEntry<Artisan_MasteryPlugin.Toggle> Entry(string section, string key) =>
+            (ConfigEntry<Artisan_MasteryPlugin.Toggle>)_host.Host.Plugin.Config.First(e => e.Key.Section == section && e.Key.Key == key).Value;
+
+        [Fact]
+        public void BuildPiecesAreInTheHammerWithRequirementsCategoryAndStation()
+        {
+            GameObject workshop = ZNetScene.instance.GetPrefab("ArtisanWorkshop_DO");
+            Assert.NotNull(workshop);
+            // 87 pieces, less the 13 companion pieces taken out while the companion is absent.
+            Assert.Equal(74, Hammer.m_pieces.Count(p => p.name.EndsWith("_DO")));
+            Assert.All(Hammer.m_pieces, p => Assert.Same(p, ZNetScene.instance.GetPrefab(p.name)));
+            Assert.Contains(ZNetScene.instance.GetPrefab("ShipGalleon_DO"), Hammer.m_pieces);
+
+            Piece piece = workshop.GetComponent<Piece>();
+            Assert.Equal(new[] { "Bronze:6:True", "Wood:20:True", "BronzeNails:40:True" },
+                piece.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}:{r.m_recover}"));
+            Assert.Same(ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>(), piece.m_resources[0].m_resItem);
+            Assert.Same(Station("piece_workbench"), piece.m_craftingStation);
+            Assert.Contains("Distant Origins", Hammer.m_categoryLabels);
+            Piece naval = ZNetScene.instance.GetPrefab("NavalWorkbench_DO").GetComponent<Piece>();
+            Assert.Equal(piece.m_category, naval.m_category);
+            Assert.Null(naval.m_craftingStation);
+            Assert.Contains(naval.m_resources, r => r.m_resItem.name == "ShipHelm_DO");
+            Assert.NotEqual(piece.m_category, ZNetScene.instance.GetPrefab("CraneCargo_DO").GetComponent<Piece>().m_category);
+        }
+
+        [Fact]
+        public void GeneratedConfigsAreBoundOnlyWhenOnAndUnknownRequirementsAreSkipped()
+        {
+            ConfigFile config = _host.Host.Plugin.Config;
+            // "Enable Generated Configs = Off" (the default) at start: no piece entry.
+            Assert.Equal(Artisan_MasteryPlugin.Toggle.Off, Entry("General", "Enable Generated Configs").Value);
+            Assert.DoesNotContain(config, e => e.Key.Key == "Crafting Costs");
+
+            // With On, Awake hands the flag to PieceManager; the next database load binds and uses the entries.
+            PieceManager.BuildPiece.ConfigurationEnabled = true;
+            try
+            {
+                ReloadObjectDB();
+                var costs = (ConfigEntry<string>)config.First(e => e.Key.Section == "PieceHookah_DO" && e.Key.Key == "Crafting Costs").Value;
+                Assert.Equal("Bronze:1:True,FineWood:2:True,Crystal:2:True,Coal:3:True", costs.Value);
+                string original = costs.Value;
+                costs.Value = "Stone:7:false,NoSuchItem_DO:3:true";
+                try
+                {
+                    ReloadObjectDB();
+                    Piece hookah = ZNetScene.instance.GetPrefab("PieceHookah_DO").GetComponent<Piece>();
+                    Assert.Equal("Stone:7:False", string.Join(",", hookah.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}:{r.m_recover}")));
+                    Assert.Contains("NoSuchItem_DO", File.ReadAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log")));
+                }
+                finally
+                {
+                    costs.Value = original;
+                    ReloadObjectDB();
+                }
+            }
+            finally
+            {
+                PieceManager.BuildPiece.ConfigurationEnabled = false;
+            }
+        }
+
+        [Fact]
+        public void ItemsHaveRecipesDropsTradesAndPrefabs()
+        {
+            Assert.Equal(83, ObjectDB.instance.m_items.Count(i => i.name.EndsWith("_DO")));
+
+            Recipe syringe = RecipeFor("SyringePlagueHeal_DO");
+            Assert.Same(Station("DoctorDesk_DO"), syringe.m_craftingStation);
+            Assert.Equal(3, syringe.m_amount);
+            Assert.Equal(new[] { "FittingsIron_DO:1", "Guck:1", "MushroomYellow:1", "GreydwarfEye:2" },
+                syringe.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}"));
+            Recipe pickaxe = RecipeFor("PickaxeDualMinerBronze_DO");
+            Assert.Same(Station("ArtisanWorkshop_DO"), pickaxe.m_craftingStation);
+            Assert.Equal(new[] { "Bronze:12:6", "RoundLog:6:3", "FittingsBronze_DO:10:0" },
+                pickaxe.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}:{r.m_amountPerLevel}"));
+            Assert.Same(Station("NavalWorkbench_DO"), RecipeFor("ToolSignalBoarding_DO").m_craftingStation);
+
+            CharacterDrop.Drop rope = ZNetScene.instance.GetPrefab("Serpent").GetComponent<CharacterDrop>().m_drops.Single();
+            Assert.Equal(("ShipRope_DO", 0.5f, 1, 4), (rope.m_prefab.name, rope.m_chance, rope.m_amountMin, rope.m_amountMax));
+            Assert.Equal("ShipHelm_DO", ZNetScene.instance.GetPrefab("gd_king").GetComponent<CharacterDrop>().m_drops.Single().m_prefab.name);
+
+            Trader haldor = ZNetScene.instance.GetPrefab("Haldor").GetComponent<Trader>();
+            Assert.Empty(haldor.GetAvailableItems());
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            Assert.Equal(new[] { "ShipRope_DO:40", "ShipParrot_DO:250" }, haldor.GetAvailableItems().Select(t => $"{t.m_prefab.name}:{t.m_price}"));
+
+            // Every object of the bundle but the two terrain ops: 83 items, 87 pieces and 106 registered prefabs.
+            var prefabs = ItemManager.PrefabManager.RegisterAssetBundle("artisan_mastery").LoadAllAssets<GameObject>().Where(g => !g.GetComponent<TerrainOp>()).ToList();
+            Assert.Equal(83 + 87 + 106, prefabs.Count);
+            Assert.All(prefabs, g => Assert.Same(g, ZNetScene.instance.GetPrefab(g.name)));
+            Assert.True(PieceManager.MaterialReplacer.ObjectsForShaderReplace.ContainsKey(ZNetScene.instance.GetPrefab("ArtisanWorkshop_DO")));
+            Assert.True(PieceManager.MaterialReplacer.ObjectsForShaderReplace.ContainsKey(ObjectDB.instance.GetItemPrefab("ToolSignalBoarding_DO")));
+        }
+
+        [Fact]
+        public void StatusEffectsAndTerrainOpsAreInObjectDB()
+        {
+            ObjectDB db = ObjectDB.instance;
+            foreach (string se in new[] { "SE_ShipAleBarrel_DO", "SE_PlagueHeal_DO", "SE_Condition_MinerArmor_Pickaxe_DO", "SE_Condition_SailorArmor_Near_Ship_DO", "SE_Condition_PlagueArmor_HP_Low_DO" })
+                Assert.Single(db.m_StatusEffects, s => s.name == se);
+            Assert.Equal(new[] { "digg_explosion_DO", "digg_pickaxe_DO" }, db.m_terrainOps.Select(o => o.name));
+
+            // A copied database gets the terrain ops again.
+            db.m_terrainOps.Clear();
+            db.m_terrainOpsByHash.Clear();
+            db.CopyOtherDB(db);
+            Assert.Equal(2, db.m_terrainOps.Count);
+            Assert.Same(db.m_terrainOps[1], db.m_terrainOpsByHash["digg_pickaxe_DO".GetStableHashCode()]);
+        }
+    }
+}
