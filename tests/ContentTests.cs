@@ -67,10 +67,15 @@ namespace Tests
             Assert.Null(naval.m_craftingStation);
             Assert.Contains(naval.m_resources, r => r.m_resItem.name == "ShipHelm_DO");
             Assert.NotEqual(piece.m_category, ZNetScene.instance.GetPrefab("CraneCargo_DO").GetComponent<Piece>().m_category);
+
+            // DimEitr_DO is the companion plug-in's item: logged and skipped, the piece keeps the rest.
+            Assert.Equal(new[] { "RoundLog", "BronzeNails" },
+                ZNetScene.instance.GetPrefab("PieceBookcaseArcaneLargeD1_DO").GetComponent<Piece>().m_resources.Select(r => r.m_resItem.name));
+            Assert.Contains("Required item DimEitr_DO for PieceBookcaseArcaneLargeD1_DO not found", File.ReadAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log")));
         }
 
         [Fact]
-        public void GeneratedConfigsAreBoundOnlyWhenOnAndUnknownRequirementsAreSkipped()
+        public void GeneratedConfigsAreBoundAndUsedOnlyWhenOn()
         {
             ConfigFile config = _host.Host.Plugin.Config;
             // "Enable Generated Configs = Off" (the default) at start: no piece entry.
@@ -78,30 +83,24 @@ namespace Tests
             Assert.DoesNotContain(config, e => e.Key.Key == "Crafting Costs");
 
             // With On, Awake hands the flag to PieceManager; the next database load binds and uses the entries.
+            const string hookahCosts = "Bronze:1:True,FineWood:2:True,Crystal:2:True,Coal:3:True";
+            ConfigEntry<string> costs = null;
             PieceManager.BuildPiece.ConfigurationEnabled = true;
             try
             {
                 ReloadObjectDB();
-                var costs = (ConfigEntry<string>)config.First(e => e.Key.Section == "PieceHookah_DO" && e.Key.Key == "Crafting Costs").Value;
-                Assert.Equal("Bronze:1:True,FineWood:2:True,Crystal:2:True,Coal:3:True", costs.Value);
-                string original = costs.Value;
-                costs.Value = "Stone:7:false,NoSuchItem_DO:3:true";
-                try
-                {
-                    ReloadObjectDB();
-                    Piece hookah = ZNetScene.instance.GetPrefab("PieceHookah_DO").GetComponent<Piece>();
-                    Assert.Equal("Stone:7:False", string.Join(",", hookah.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}:{r.m_recover}")));
-                    Assert.Contains("NoSuchItem_DO", File.ReadAllText(Path.Combine(BepInEx.Paths.BepInExRootPath, "LogOutput.log")));
-                }
-                finally
-                {
-                    costs.Value = original;
-                    ReloadObjectDB();
-                }
+                costs = (ConfigEntry<string>)config.First(e => e.Key.Section == "PieceHookah_DO" && e.Key.Key == "Crafting Costs").Value;
+                Assert.Equal(hookahCosts, costs.Value);
+                costs.Value = "Stone:7:false";
+                ReloadObjectDB();
+                Piece hookah = ZNetScene.instance.GetPrefab("PieceHookah_DO").GetComponent<Piece>();
+                Assert.Equal("Stone:7:False", string.Join(",", hookah.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}:{r.m_recover}")));
             }
             finally
             {
+                if (costs != null) costs.Value = hookahCosts;
                 PieceManager.BuildPiece.ConfigurationEnabled = false;
+                ReloadObjectDB();
             }
         }
 
@@ -152,6 +151,75 @@ namespace Tests
             db.CopyOtherDB(db);
             Assert.Equal(2, db.m_terrainOps.Count);
             Assert.Same(db.m_terrainOps[1], db.m_terrainOpsByHash["digg_pickaxe_DO".GetStableHashCode()]);
+        }
+
+        [Fact]
+        public void ContentModulesRemoveDisabledContent()
+        {
+            ServerSync.ConfigSync sync = ServerSync.ConfigSync.configSyncs.Single(c => c.Name == "Solrirex.Artisan_Mastery");
+            Assert.Equal(new[] { "Ships", "Gear", "Utility Pieces", "Decor Pieces", "Artisan Workshop", "Crafting Materials" },
+                sync.AllConfigs.Select(c => c.BaseConfig.Definition).Where(d => d.Section == "Content Modules").Select(d => d.Key));
+            int pieces = Hammer.m_pieces.Count, recipes = ObjectDB.instance.m_recipes.Count;
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            Trader haldor = ZNetScene.instance.GetPrefab("Haldor").GetComponent<Trader>();
+            var creature = new GameObject("DropProbe").AddComponent<CharacterDrop>();
+            foreach (string item in new[] { "ShipRope_DO", "Wood" })
+                creature.m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab(item) });
+            string[] WreckLoot()
+            {
+                GameObject wreck = Object.Instantiate(ZNetScene.instance.GetPrefab("ShipwreckFloatingShipFull_DO"));
+                string[] loot = wreck.GetComponent<Container>().m_defaultItems.m_drops.Select(d => d.m_item.name).ToArray();
+                ZNetScene.instance.Destroy(wreck);
+                return loot;
+            }
+
+            Entry("Content Modules", "Ships").Value = Artisan_MasteryPlugin.Toggle.Off;
+            Entry("Content Modules", "Gear").Value = Artisan_MasteryPlugin.Toggle.Off;
+            try
+            {
+                ReloadObjectDB();
+                Assert.DoesNotContain(Hammer.m_pieces, p => p.name is "ShipGalleon_DO" or "NavalWorkbench_DO" or "DoctorDesk_DO");
+                Assert.Contains(Hammer.m_pieces, p => p.name == "ArtisanWorkshop_DO");
+                foreach (string item in new[] { "ShipRope_DO", "CannonballBomb_DO", "ArmorMinerCape_DO", "PickaxeDualMinerBronze_DO", "BombPlague_DO" })
+                    Assert.Null(RecipeFor(item));
+                Assert.NotNull(RecipeFor("WoodResined_DO"));
+                Assert.Empty(haldor.GetAvailableItems());
+                Assert.Equal(new[] { "Wood" }, creature.GenerateDropList().Select(d => d.Key.name));
+                string[] loot = WreckLoot();
+                Assert.Contains("FineWood", loot);
+                Assert.DoesNotContain(loot, n => n.StartsWith("Ship") || n.StartsWith("Draught"));
+            }
+            finally
+            {
+                Entry("Content Modules", "Ships").Value = Artisan_MasteryPlugin.Toggle.On;
+                Entry("Content Modules", "Gear").Value = Artisan_MasteryPlugin.Toggle.On;
+                ReloadObjectDB();
+            }
+
+            // All On: nothing is removed.
+            Assert.Equal((pieces, recipes), (Hammer.m_pieces.Count, ObjectDB.instance.m_recipes.Count));
+            Assert.Equal(2, haldor.GetAvailableItems().Count);
+            Assert.Equal(2, creature.GenerateDropList().Count);
+            Assert.Contains("ShipRope_DO", WreckLoot());
+            Object.Destroy(creature.gameObject);
+        }
+
+        [Fact]
+        public void CompanionPiecesStayOnlyWithTheCompanionPlugin()
+        {
+            Assert.DoesNotContain(Hammer.m_pieces, p => CompanionPieces.Contains(p.name));
+            Chainloader.PluginInfos["Solrirex.Magic_Supremacy"] = new BepInEx.PluginInfo();
+            try
+            {
+                ReloadObjectDB();
+                Assert.Equal(13, Hammer.m_pieces.Count(p => CompanionPieces.Contains(p.name)));
+            }
+            finally
+            {
+                Chainloader.PluginInfos.Remove("Solrirex.Magic_Supremacy");
+                ReloadObjectDB();
+            }
+            Assert.DoesNotContain(Hammer.m_pieces, p => CompanionPieces.Contains(p.name));
         }
     }
 }
