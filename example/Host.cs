@@ -1,12 +1,15 @@
 // The host's part: plays the mod loader and the game. It puts BepInEx under a folder, loads the
 // plug-in and starts it, creates the game's managers in the game's order with the game content the
-// plug-in's recipes name, spawns the local player, and steps frames.
+// plug-in's recipes name, spawns the local player, and steps frames. Like the game's runtime, it
+// keeps the file watchers the plug-in starts alive.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -27,6 +30,22 @@ namespace Example
 
         private GameObject[] m_gameContent;
 
+        /// <summary>
+        /// Started file watchers. The game's Mono runtime keeps a started watcher alive; .NET lets one
+        /// that nothing references be collected, so the host holds them as the game's runtime would.
+        /// </summary>
+        private static readonly HashSet<FileSystemWatcher> s_watchers = new();
+
+        [HarmonyPatch(typeof(FileSystemWatcher), nameof(FileSystemWatcher.EnableRaisingEvents), MethodType.Setter)]
+        private static class KeepStartedWatchers
+        {
+            private static void Postfix(FileSystemWatcher __instance, bool value)
+            {
+                if (value) s_watchers.Add(__instance);
+                else s_watchers.Remove(__instance);
+            }
+        }
+
         public string Root { get; private set; }
         public BaseUnityPlugin Plugin { get; private set; }
         public GameObject PluginObject { get; private set; }
@@ -46,6 +65,7 @@ namespace Example
             var host = new Host { Root = Path.GetFullPath(root) };
             Paths.SetGameRoot(host.Root);
             PlayerPrefs.FilePath = Path.Combine(host.Root, "prefs.txt");
+            new Harmony("example.host").CreateClassProcessor(typeof(KeepStartedWatchers)).Patch();
             Chainloader.Initialize();
 
             Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Artisan_Mastery.dll"));
