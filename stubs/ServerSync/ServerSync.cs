@@ -27,8 +27,6 @@ namespace ServerSync
 
     public class ConfigSync
     {
-        public static readonly HashSet<ConfigSync> configSyncs = new();
-
         private readonly List<OwnConfigEntryBase> allConfigs = new();
         private OwnConfigEntryBase lockedConfig;
 
@@ -40,15 +38,11 @@ namespace ServerSync
         public ConfigSync(string name)
         {
             Name = name;
-            configSyncs.Add(this);
         }
 
         public IEnumerable<OwnConfigEntryBase> AllConfigs => allConfigs;
 
         public OwnConfigEntryBase LockingConfig => lockedConfig;
-
-        /// <summary>Locked while the locking entry's value is non-zero (On).</summary>
-        public bool IsLocked => lockedConfig != null && System.Convert.ToInt32(lockedConfig.BaseConfig.BoxedValue) != 0;
 
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
