@@ -156,7 +156,7 @@ namespace Tests
         [Fact]
         public void ContentModulesRemoveDisabledContent()
         {
-            ServerSync.ConfigSync sync = ServerSync.ConfigSync.configSyncs.Single(c => c.Name == "Solrirex.Artisan_Mastery");
+            var sync = (ServerSync.ConfigSync)HarmonyLib.AccessTools.Field(typeof(Artisan_Mastery.Artisan_MasteryPlugin), "ConfigSync").GetValue(null);
             Assert.Equal(new[] { "Ships", "Gear", "Utility Pieces", "Decor Pieces", "Artisan Workshop", "Crafting Materials" },
                 sync.AllConfigs.Select(c => c.BaseConfig.Definition).Where(d => d.Section == "Content Modules").Select(d => d.Key));
             int pieces = Hammer.m_pieces.Count, recipes = ObjectDB.instance.m_recipes.Count;
