@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's physics queries. There is no simulation: rays, spheres and
-// capsules are tested against the world boxes of the enabled colliders in the scene.
+// capsules are tested against the world boxes of the enabled colliders in the scene, and trigger
+// enter/exit messages follow where those boxes start or stop overlapping.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -97,5 +98,43 @@ namespace UnityEngine
         }
 
         public static void SyncTransforms() { }
+
+        private static readonly HashSet<(Collider trigger, Collider other)> s_touching = new();
+
+        /// <summary>
+        /// Run after FixedUpdate: sends OnTriggerEnter/OnTriggerExit to both colliders' objects (and
+        /// their rigidbodies' objects) when a trigger's box starts or stops overlapping another
+        /// collider, where at least one of the two has a Rigidbody. A collider that is disabled or
+        /// destroyed while touching sends no exit.
+        /// </summary>
+        internal static void UpdateTriggers()
+        {
+            Collider[] all = Runtime.AllObjects<Collider>(false).Where(c => c.enabled).ToArray();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider trigger in all.Where(c => c.isTrigger))
+                foreach (Collider other in all)
+                {
+                    if (other == trigger || now.Contains((other, trigger))) continue;
+                    if (trigger.attachedRigidbody == null && other.attachedRigidbody == null) continue;
+                    Bounds a = trigger.bounds, b = other.bounds;
+                    if (a.min.x > b.max.x || b.min.x > a.max.x || a.min.y > b.max.y || b.min.y > a.max.y || a.min.z > b.max.z || b.min.z > a.max.z) continue;
+                    now.Add((trigger, other));
+                    if (!s_touching.Contains((trigger, other))) SendTrigger(trigger, other, "OnTriggerEnter");
+                }
+            foreach ((Collider trigger, Collider other) in s_touching.ToArray())
+                if (!now.Contains((trigger, other)) && all.Contains(trigger) && all.Contains(other)) SendTrigger(trigger, other, "OnTriggerExit");
+            s_touching.Clear();
+            s_touching.UnionWith(now);
+        }
+
+        private static void SendTrigger(Collider trigger, Collider other, string message)
+        {
+            foreach ((Collider self, Collider arg) in new[] { (trigger, other), (other, trigger) })
+            {
+                Runtime.Send(self.gameObject, message, arg);
+                Rigidbody body = self.attachedRigidbody;
+                if (body != null && body.gameObject != self.gameObject) Runtime.Send(body.gameObject, message, arg);
+            }
+        }
     }
 }

@@ -62,6 +62,7 @@ namespace UnityEngine
                 Send(b, "Start");
             }
             foreach (Behaviour b in live) if (Alive(b)) Send(b, "FixedUpdate");
+            Physics.UpdateTriggers();
             foreach (Behaviour b in live) if (Alive(b)) Send(b, "Update");
             RunInvokes();
             RunCoroutines();
@@ -127,6 +128,28 @@ namespace UnityEngine
             catch (TargetInvocationException e)
             {
                 Debug.LogError(e.InnerException?.ToString() ?? e.ToString());
+            }
+        }
+
+        /// <summary>Calls a one-argument message (such as OnTriggerEnter) on every live MonoBehaviour of the object.</summary>
+        internal static void Send(GameObject go, string message, object arg)
+        {
+            foreach (Behaviour b in go.m_components.OfType<MonoBehaviour>().ToArray())
+            {
+                if (!Alive(b)) continue;
+                MethodInfo method = null;
+                for (Type t = b.GetType(); t != null && method == null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    method = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsInstanceOfType(arg));
+                if (method == null) continue;
+                try
+                {
+                    method.Invoke(b, new[] { arg });
+                }
+                catch (TargetInvocationException e)
+                {
+                    Debug.LogError(e.InnerException?.ToString() ?? e.ToString());
+                }
             }
         }
 
@@ -268,7 +291,10 @@ namespace UnityEngine
             Type type = value.GetType();
             if (type.IsClass && type.IsSerializable && !type.IsSubclassOf(typeof(Delegate)))
             {
-                object copy = Activator.CreateInstance(type, true);
+                // Like the engine's serializer, a class without a parameterless constructor is made without one.
+                object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true)
+                    : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     f.SetValue(copy, CopyValue(f.GetValue(value), map));
                 return copy;
