@@ -75,7 +75,9 @@ namespace Tests
                 Step(0.5f);
                 button.Interact(_player, false, false);
                 Assert.Single(MarkPins());
+                // The hull breaks: WearNTear tells its listeners, then the ship is removed.
                 ship.GetComponent<WearNTear>().m_onDestroyed();
+                ZNetScene.instance.Destroy(ship);
                 Step(0.2f);
                 Assert.Empty(MarkPins());
                 Assert.False(_player.m_customData.ContainsKey("navigation_mark_ship_id"));
@@ -83,7 +85,7 @@ namespace Tests
             }
             finally
             {
-                ZNetScene.instance.Destroy(ship);
+                if (ship) ZNetScene.instance.Destroy(ship);
             }
         }
 
@@ -153,6 +155,7 @@ namespace Tests
                 Assert.False(InventoryGui.instance.IsContainerOpen());
 
                 ship.GetComponent<WearNTear>().m_onDestroyed();
+                ZNetScene.instance.Destroy(ship);
                 Assert.Null(ZDOMan.instance.GetZDO(storageId));
                 crates = Object.FindObjectsOfType<Container>().Where(c => Utils.GetPrefabName(c.gameObject) == "CargoCrate_DO").ToArray();
                 Assert.Equal(10, crates.Sum(c => c.GetInventory().CountItems("$item_wood")));
@@ -160,7 +163,7 @@ namespace Tests
             finally
             {
                 foreach (Container crate in crates) ZNetScene.instance.Destroy(crate.gameObject);
-                ZNetScene.instance.Destroy(ship);
+                if (ship) ZNetScene.instance.Destroy(ship);
             }
         }
 
