@@ -36,12 +36,17 @@ namespace Artisan_Mastery
                         zdo.Set("upgrade_bell", false);
                         zdo.Set("upgrade_barrel", false);
 
-                        // Clear extra upgrade ZDOs (Anvil, Cartography, Anchor)
+                        // Clear extra upgrade ZDOs (Anvil, Mark, Anchor, Seating, Quarters, Boarding, Mist, Repair)
 
 
                         zdo.Set("upgrade_anvil", false);
-                        zdo.Set("upgrade_cartography", false);
+                        zdo.Set("upgrade_mark", false);
                         zdo.Set("upgrade_anchor", false);
+                        zdo.Set("upgrade_seating", false);
+                        zdo.Set("upgrade_quarters", false);
+                        zdo.Set("upgrade_boarding", false);
+                        zdo.Set("upgrade_mist", false);
+                        zdo.Set("upgrade_repair", false);
                         
 
                         // Hide all child objects
@@ -56,8 +61,13 @@ namespace Artisan_Mastery
                         DisableUpgrade(ship.transform, "Upgrades/Bell");
                         DisableUpgrade(ship.transform, "Upgrades/Barrel");
                         DisableUpgrade(ship.transform, "Upgrades/Anvil");
-                        DisableUpgrade(ship.transform, "Upgrades/Cartography");
+                        DisableUpgrade(ship.transform, "Upgrades/Mark");
                         DisableUpgrade(ship.transform, "Upgrades/Anchor");
+                        DisableUpgrade(ship.transform, "Upgrades/Seating");
+                        DisableUpgrade(ship.transform, "Upgrades/Quarters");
+                        DisableUpgrade(ship.transform, "Upgrades/Boarding");
+                        DisableUpgrade(ship.transform, "Upgrades/Mist");
+                        DisableUpgrade(ship.transform, "Upgrades/Repair");
                                               
 
                         // Counts only ships that passed both null checks, so the logged number can

@@ -69,7 +69,7 @@ public class Ship : MonoBehaviour
 
     private void CustomFixedUpdate(float fixedDeltaTime)
     {
-        if (m_hasSail) UpdateSailSize(fixedDeltaTime);
+        UpdateSailSize(fixedDeltaTime);
         if (m_body != null && !m_body.isKinematic)
         {
             float speed = GetSpeedSetting() switch { Speed.Back => -1f, Speed.Slow => 1f, Speed.Half => 3f, Speed.Full => 6f, _ => 0f };

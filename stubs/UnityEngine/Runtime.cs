@@ -268,7 +268,7 @@ namespace UnityEngine
             Type type = value.GetType();
             if (type.IsClass && type.IsSerializable && !type.IsSubclassOf(typeof(Delegate)))
             {
-                object copy = Activator.CreateInstance(type, true);
+                object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     f.SetValue(copy, CopyValue(f.GetValue(value), map));
                 return copy;
