@@ -313,6 +313,8 @@ internal static class RpcCall
         {
             Type target = types[i + 1 + offset];
             object value = parameters[i];
+            // A package travels as its bytes: the handler reads a fresh copy from the start.
+            if (value is ZPackage pkg) value = new ZPackage(pkg.GetArray());
             args[i + 1] = value == null || target.IsInstanceOfType(value) ? value : Convert.ChangeType(value, target);
         }
         f.DynamicInvoke(args);

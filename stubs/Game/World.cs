@@ -181,10 +181,11 @@ public class Ladder : MonoBehaviour, Interactable, Hoverable
 
     public string GetHoverName() => name;
 
+    /// <summary>Climbs: a character within use distance of the ladder is moved to its target.</summary>
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_targetPos == null) return false;
-        if (Vector3.Distance(character.transform.position, m_targetPos.position) < m_useDistance) return false;
+        if (Vector3.Distance(character.transform.position, transform.position) >= m_useDistance) return false;
         character.transform.position = m_targetPos.position;
         character.transform.rotation = m_targetPos.rotation;
         return true;

@@ -268,7 +268,10 @@ namespace UnityEngine
             Type type = value.GetType();
             if (type.IsClass && type.IsSerializable && !type.IsSubclassOf(typeof(Delegate)))
             {
-                object copy = Activator.CreateInstance(type, true);
+                // The engine's serializer needs no parameterless constructor: it fills in every field.
+                object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true)
+                    : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     f.SetValue(copy, CopyValue(f.GetValue(value), map));
                 return copy;
