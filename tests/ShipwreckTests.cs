@@ -103,7 +103,7 @@ namespace Tests
             Assert.Contains("[Shipwreck - Global]", cfg);
             foreach (string section in Sections.Values) Assert.Contains("[" + section + "]\n", cfg.Replace("\r", ""));
 
-            var sync = ServerSync.ConfigSync.configSyncs.Single(c => c.Name == "Solrirex.Artisan_Mastery");
+            var sync = (ServerSync.ConfigSync)HarmonyLib.AccessTools.Field(typeof(Artisan_Mastery.Artisan_MasteryPlugin), "ConfigSync").GetValue(null);
             var synced = sync.AllConfigs.Select(c => c.BaseConfig).ToHashSet();
             var entries = _host.Host.Plugin.Config.Where(e => e.Key.Section.StartsWith("Shipwreck - ")).Select(e => e.Value).ToList();
             Assert.Equal(1 + 6 * 13, entries.Count);
