@@ -44,14 +44,10 @@ public class Character : MonoBehaviour
         foreach (Character c in s_characters)
             if (c != null && c.isActiveAndEnabled && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
     }
-
-    public static List<Character> GetAllCharacters() => s_characters;
-
     public virtual bool IsPlayer() => false;
     public Faction GetFaction() => m_faction;
     public string GetHoverName() => Localization.instance.Localize(m_name);
     public bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) => m_pvp = enabled;
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;
     public SEMan GetSEMan() => m_seman;
@@ -136,7 +132,6 @@ public class Player : Humanoid
     {
         public string m_name = "";
         public ItemDrop.ItemData m_item;
-        public float m_time;
     }
 
     private static readonly List<Player> s_players = new();

@@ -22,7 +22,6 @@ public class ItemDrop : MonoBehaviour
             public float m_durabilityPerLevel = 50f;
             public bool m_canBeReparied = true;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public List<StatusEffect> m_equipStatusEffects = new();
             public PieceTable m_buildPieces;
             public StatusEffect m_attackStatusEffect;
         }
@@ -245,7 +244,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
 }

@@ -29,7 +29,6 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_userID;
     }
 }
 
@@ -425,17 +424,13 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
 
     public byte[] GetArray()
     {
         m_writer.Flush();
         return m_stream.ToArray();
-    }
-
-    public void SetPos(int pos) => m_stream.Position = pos;
-}
+    }}
 
 public class ZSyncTransform : MonoBehaviour
 {

@@ -204,9 +204,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
     }
-
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-
     public class Rigidbody : Component
     {
         private bool m_sleeping;

@@ -41,8 +41,6 @@ namespace UnityEngine
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 Project(Vector3 v, Vector3 n) => n * (Dot(v, n) / Math.Max(n.sqrMagnitude, 1e-12f));
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
@@ -200,13 +198,6 @@ namespace UnityEngine
             float wa = (float)(Math.Sin((1 - t) * theta) / s), wb = (float)(Math.Sin(t * theta) / s);
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
         }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-        {
-            float angle = Angle(from, to);
-            return angle == 0f ? to : Slerp(from, to, Math.Min(1f, maxDegrees / angle));
-        }
-
         private static Quaternion Normalize(Quaternion q)
         {
             float n = (float)Math.Sqrt(Dot(q, q));
@@ -229,7 +220,6 @@ namespace UnityEngine
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color red => new(1f, 0f, 0f, 1f);
         public static Color yellow => new(1f, 0.92f, 0.016f, 1f);
-        public static Color green => new(0f, 1f, 0f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
     }
@@ -331,7 +321,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
@@ -356,25 +345,10 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-        public static float DeltaAngle(float current, float target)
-        {
-            float d = (target - current) % 360f;
-            if (d > 180f) d -= 360f;
-            if (d < -180f) d += 360f;
-            return d;
-        }
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
-        {
-            float t = Time.deltaTime / Math.Max(smoothTime, 1e-4f);
-            float next = Lerp(current, target, t);
-            currentVelocity = (next - current) / Math.Max(Time.deltaTime, 1e-6f);
-            return next;
-        }
     }
 
     /// <summary>Seeded, so a run is repeatable; tests may reseed with InitState.</summary>

@@ -8,8 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
     public class Object
     {
         private static int s_nextId;
@@ -24,7 +22,6 @@ namespace UnityEngine
         private string m_name = "";
 
         public virtual string name { get => m_name; set => m_name = value; }
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_instanceId;
 
@@ -217,9 +214,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Runtime.StartCoroutine(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Runtime.StopCoroutine(this, routine);
-
-        public void StopAllCoroutines() => Runtime.StopCoroutines(this);
-
         public void Invoke(string methodName, float time) => Runtime.AddInvoke(this, methodName, time, -1f);
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>

@@ -79,13 +79,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => m_localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 eulerAngles
         {
             get => rotation.eulerAngles;
@@ -121,13 +114,6 @@ namespace UnityEngine
 
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-
-        public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            position = pos;
-            rotation = rot;
-        }
-
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -138,9 +124,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.m_parent)
