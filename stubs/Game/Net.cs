@@ -430,7 +430,8 @@ public class ZPackage
     {
         m_writer.Flush();
         return m_stream.ToArray();
-    }}
+    }
+}
 
 public class ZSyncTransform : MonoBehaviour
 {
