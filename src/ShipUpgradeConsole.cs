@@ -47,6 +47,7 @@ namespace Artisan_Mastery
                         zdo.Set("upgrade_boarding", false);
                         zdo.Set("upgrade_mist", false);
                         zdo.Set("upgrade_repair", false);
+                        nv.InvokeRPC(ZNetView.Everybody, "RPC_ReapplyUpgrades_DO");
                         
 
                         // Hide all child objects

@@ -197,6 +197,8 @@ namespace Tests
             Assert.Equal(16, upgrades.Count);
             Assert.All(upgrades, i => Assert.False(zdo.GetBool(i.ZdoKey), i.ZdoKey));
             Assert.All(Art.GalleonUpgrades, n => Assert.False(Shown(ship, "Upgrades/" + n), n));
+            Assert.Equal(Prefab.GetComponent<WearNTear>().m_health, ship.GetComponent<WearNTear>().m_health);
+            Assert.False(ship.GetComponent<Ship>().m_ashlandsReady);
         }
 
         [Fact]
