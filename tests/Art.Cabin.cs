@@ -9,7 +9,6 @@ namespace Tests
         public static void AddCabin(AssetBundle bundle)
         {
             GameObject galleon = bundle.LoadAsset<GameObject>("ShipGalleon_DO");
-            Ensure<ZSyncTransform>(galleon);
             Child(galleon, "Interactive/UpgradeTable");
             Ensure<BoxCollider>(Child(galleon, "Upgrades/Mark/Button"));
             Child(galleon, "Upgrades/Mark/Indicator").SetActive(false);

@@ -168,7 +168,7 @@ namespace Tests
             string[] WreckLoot()
             {
                 GameObject wreck = Object.Instantiate(ZNetScene.instance.GetPrefab("ShipwreckFloatingShipFull_DO"));
-                string[] loot = wreck.GetComponent<Container>().m_defaultItems.m_drops.Select(d => d.m_item.name).ToArray();
+                string[] loot = wreck.GetComponentsInChildren<Container>(true).SelectMany(c => c.m_defaultItems.m_drops).Select(d => d.m_item.name).ToArray();
                 ZNetScene.instance.Destroy(wreck);
                 return loot;
             }

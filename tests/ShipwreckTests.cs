@@ -176,7 +176,9 @@ namespace Tests
         public void LootComesFromTheLootTableNotThePrefabTable()
         {
             Set(Front, "Spawn Chance", 1f);
-            Set(Front, "Loot Table", "Ruby,2,2,1\nChain,1,1,1");
+            Set(Front, "Container Loot Min", 2);
+            Set(Front, "Container Loot Max", 3);
+            Set(Front, "Loot Table", "Ruby,1,1,1\nChain,1,1,1");
             GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
             Container[] own = ZNetScene.instance.GetPrefab(Front).GetComponentsInChildren<Container>(true);
             foreach (Container c in own) c.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = wood, m_stackMin = 1, m_stackMax = 1, m_weight = 1000f });
@@ -187,6 +189,7 @@ namespace Tests
                 List<ItemDrop.ItemData> items = ActiveContainer(wreck, "Container").GetInventory().GetAllItems();
                 Assert.NotEmpty(items);
                 Assert.All(items, i => Assert.Contains(i.m_dropPrefab.name, new[] { "Ruby", "Chain" }));
+                Assert.InRange(items.Sum(i => i.m_stack), 2, 3);
             }
             finally
             {
