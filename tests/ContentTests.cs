@@ -18,6 +18,11 @@ namespace Tests
             "PieceHolderSpiritStorm_DO", "PieceHolderSpiritBlood_DO", "PieceTotemTikiWise_DO", "PieceTotemTikiMocking_DO", "PieceTotemTikiFierce_DO",
         };
 
+        [BepInEx.BepInPlugin("Solrirex.Magic_Supremacy", "Magic_Supremacy", "1.0.0")]
+        private class Companion : BepInEx.BaseUnityPlugin
+        {
+        }
+
         private readonly HostFixture _host;
 
         public ContentTests(HostFixture host)
@@ -85,6 +90,11 @@ namespace Tests
             // With On, Awake hands the flag to PieceManager; the next database load binds and uses the entries.
             const string hookahCosts = "Bronze:1:True,FineWood:2:True,Crystal:2:True,Coal:3:True";
             ConfigEntry<string> costs = null;
+            // The companion plug-in loaded before this one: the entries still go to this plug-in's config.
+            var loaded = Chainloader.PluginInfos.ToList();
+            Chainloader.PluginInfos.Clear();
+            Chainloader.PluginInfos["Solrirex.Magic_Supremacy"] = new BepInEx.PluginInfo { Instance = new GameObject("Companion").AddComponent<Companion>() };
+            foreach (var p in loaded) Chainloader.PluginInfos.Add(p.Key, p.Value);
             PieceManager.BuildPiece.ConfigurationEnabled = true;
             try
             {
@@ -99,6 +109,8 @@ namespace Tests
             finally
             {
                 if (costs != null) costs.Value = hookahCosts;
+                Object.Destroy(Chainloader.PluginInfos["Solrirex.Magic_Supremacy"].Instance.gameObject);
+                Chainloader.PluginInfos.Remove("Solrirex.Magic_Supremacy");
                 PieceManager.BuildPiece.ConfigurationEnabled = false;
                 ReloadObjectDB();
             }
@@ -119,6 +131,7 @@ namespace Tests
             Assert.Equal(new[] { "Bronze:12:6", "RoundLog:6:3", "FittingsBronze_DO:10:0" },
                 pickaxe.m_resources.Select(r => $"{r.m_resItem.name}:{r.m_amount}:{r.m_amountPerLevel}"));
             Assert.Same(Station("NavalWorkbench_DO"), RecipeFor("ToolSignalBoarding_DO").m_craftingStation);
+            Assert.Null(RecipeFor("ShipParrot_DO"));
 
             CharacterDrop.Drop rope = ZNetScene.instance.GetPrefab("Serpent").GetComponent<CharacterDrop>().m_drops.Single();
             Assert.Equal(("ShipRope_DO", 0.5f, 1, 4), (rope.m_prefab.name, rope.m_chance, rope.m_amountMin, rope.m_amountMax));

@@ -166,16 +166,13 @@ namespace ItemManager
                 if (existing != null) existing.m_amountPerLevel = amount;
                 else resources.Add(new Piece.Requirement { m_resItem = res, m_amount = 0, m_amountPerLevel = amount });
             }
-            var stations = Crafting.Stations.Count > 0 ? Crafting.Stations : new List<(string, int)> { (null, 1) };
+            // An item gets a recipe at each station Crafting.Add names; one with no station gets none.
+            var stations = Crafting.Stations;
             for (int i = 0; i < stations.Count; i++)
             {
                 (string stationName, int level) = stations[i];
-                CraftingStation station = null;
-                if (stationName != null)
-                {
-                    station = Hooks.FindPrefabComponent<CraftingStation>(stationName);
-                    if (station == null) Hooks.Log.LogWarning($"Crafting station {stationName} for {Prefab.name} not found; the recipe has none.");
-                }
+                CraftingStation station = Hooks.FindPrefabComponent<CraftingStation>(stationName);
+                if (station == null) Hooks.Log.LogWarning($"Crafting station {stationName} for {Prefab.name} not found; the recipe has none.");
                 string recipeName = "Recipe_" + Prefab.name + (i > 0 ? "_" + i : "");
                 db.m_recipes.RemoveAll(r => r != null && r.name == recipeName);
                 Recipe recipe = ScriptableObject.CreateInstance<Recipe>();

@@ -5,6 +5,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -52,9 +54,12 @@ namespace PieceManager
 
         private ConfigEntry<string> m_costsConfig;
         private ConfigEntry<string> m_categoryConfig;
+        private readonly Assembly m_owner;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public BuildPiece(string assetBundleFileName, string prefabName, string folderName = "assets")
         {
+            m_owner = Assembly.GetCallingAssembly();
             EnsurePatched();
             Prefab = ItemManager.PrefabManager.RegisterAssetBundle(assetBundleFileName, folderName).LoadAsset<GameObject>(prefabName);
             if (Prefab == null)
@@ -97,11 +102,11 @@ namespace PieceManager
             }
         }
 
-        /// <summary>Binds "Crafting Costs" (item:amount:recover, comma separated) and "Build Table Category" once.</summary>
+        /// <summary>Binds "Crafting Costs" (item:amount:recover, comma separated) and "Build Table Category" once, in the registering plug-in's config.</summary>
         private void BindConfig()
         {
             if (m_costsConfig != null) return;
-            BaseUnityPlugin plugin = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(p => p.Instance).FirstOrDefault(p => p != null);
+            BaseUnityPlugin plugin = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(p => p.Instance).FirstOrDefault(p => p != null && p.GetType().Assembly == m_owner);
             if (plugin == null) return;
             string section = Prefab.name;
             m_costsConfig = plugin.Config.Bind(section, "Crafting Costs",
