@@ -321,8 +321,14 @@ namespace Artisan_Mastery
             if (string.IsNullOrEmpty(_trackedShipId))
                 return;
 
+            // A live ship's flag is read again too, so a mark that another player cleared ends
+            // tracking while the ship stays loaded.
             if (HasLiveTrackedShip())
+            {
+                if (!GetZdoSafe(_trackedNView).GetBool(ZdoKeyNavigationMarkActive, false))
+                    StopTracking(true);
                 return;
+            }
 
             Ship[] ships = UnityEngine.Object.FindObjectsOfType<Ship>();
             if (ships == null || ships.Length == 0)

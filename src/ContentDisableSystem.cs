@@ -520,8 +520,9 @@ internal static class ContentDisableSystem
 
     private static void FilterShipwreckLoot(Container container)
     {
-        // Runs only on the server, and only for the owner of the container's network object.
-        if (container == null || ZNet.instance == null || !ZNet.instance.IsServer())
+        // Runs only for the owner of the container's network object, which generates the loot,
+        // whether that is the server or a player's machine.
+        if (container == null)
         {
             return;
         }

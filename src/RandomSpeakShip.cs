@@ -1259,8 +1259,7 @@ public static class RandomSpeakShip
     
     /// <summary>
     /// minTOD and maxTOD are fractions of the day. When inverted, speaking is allowed only outside
-    /// the window, which assumes minTOD is the larger value. Example: min 0.8, max 0.2 allows 0.9
-    /// and 0.1 but not 0.5.
+    /// the window. Example: min 0.2, max 0.8 allows 0.9 and 0.1 but not 0.5.
     /// </summary>
     private static bool IsTimeAllowed(RandomSpeak rs, float dayFraction)
     {
@@ -1273,8 +1272,7 @@ public static class RandomSpeakShip
         }
         else
         {
-            if (dayFraction > rs.m_minTOD) return false;
-            if (dayFraction < rs.m_maxTOD) return false;
+            if (dayFraction >= rs.m_minTOD && dayFraction <= rs.m_maxTOD) return false;
             return true;
         }
     }

@@ -75,6 +75,13 @@ namespace Tests
                 Step(0.5f);
                 button.Interact(_player, false, false);
                 Assert.Single(MarkPins());
+                // Someone else clears the mark on the loaded ship: tracking ends here too.
+                zdo.Set("navigation_mark_active", false);
+                Step(2.5f);
+                Assert.Empty(MarkPins());
+                Assert.False(_player.m_customData.ContainsKey("navigation_mark_ship_id"));
+                button.Interact(_player, false, false);
+                Assert.Single(MarkPins());
                 // The hull breaks: WearNTear tells its listeners, then the ship is removed.
                 ship.GetComponent<WearNTear>().m_onDestroyed();
                 ZNetScene.instance.Destroy(ship);

@@ -198,6 +198,12 @@ namespace Tests
                 Assert.NotNull(RecipeFor("WoodResined_DO"));
                 Assert.Empty(haldor.GetAvailableItems());
                 Assert.Equal(new[] { "Wood" }, creature.GenerateDropList().Select(d => d.Key.name));
+                // A player's machine that owns a wreck rolls the art's own loot, filtered as on the server.
+                DropTable art = ZNetScene.instance.GetPrefab("ShipwreckFloatingShipFull_DO").transform.Find("Container_1").GetComponent<Container>().m_defaultItems;
+                art.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("ShipRope_DO") });
+                ZNet.instance.m_isServer = false;
+                try { Assert.DoesNotContain("ShipRope_DO", WreckLoot()); }
+                finally { ZNet.instance.m_isServer = true; art.m_drops.RemoveAt(art.m_drops.Count - 1); }
                 string[] loot = WreckLoot();
                 Assert.Contains("FineWood", loot);
                 Assert.DoesNotContain(loot, n => n.StartsWith("Ship") || n.StartsWith("Draught"));

@@ -231,6 +231,17 @@ namespace Tests
             var expected = Enumerable.Range(1, 6).Select(n => "$parrot_general_text_" + n + "_DO").Append("$parrot_upgrade_hull_installed_text_DO");
             Assert.Equal(expected.OrderBy(t => t), Said(parrot).Take(7).OrderBy(t => t));
 
+            // A night parrot (inverted 0.2 to 0.8) is silent at noon and speaks at night.
+            RandomSpeak speak = parrot.GetComponent<RandomSpeak>();
+            (speak.m_invertTod, speak.m_minTOD, speak.m_maxTOD) = (true, 0.2f, 0.8f);
+            int said = Said(parrot).Count;
+            _host.Host.Step(200);
+            Assert.Equal(said, Said(parrot).Count);
+            EnvMan.instance.m_dayFraction = 0.9f;
+            try { _host.Host.Step(200); }
+            finally { EnvMan.instance.m_dayFraction = 0.5f; }
+            Assert.True(Said(parrot).Count > said);
+
             SetConfig("Enable Ship Parrot", "Off");
             try
             {

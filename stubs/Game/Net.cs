@@ -223,6 +223,9 @@ public class ZNet : MonoBehaviour
     /// <summary>Set by the host: a dedicated server has no local player.</summary>
     public bool m_dedicated;
 
+    /// <summary>Cleared by a test that plays a player's machine connected to a server.</summary>
+    public bool m_isServer = true;
+
     private void Awake()
     {
         instance = this;
@@ -237,7 +240,7 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => ZDOMan.GetSessionID();
 
-    public bool IsServer() => true;
+    public bool IsServer() => m_isServer;
 
     public bool IsDedicated() => m_dedicated;
 
