@@ -391,10 +391,12 @@ namespace Artisan_Mastery
             }
 
             // 2) Se ainda sobrou algo no navio, usa a caixa da grua.
-            if (ship.Inventory.NrOfItemsIncludingStacks() > 0 && crane != null && crane.Inventory != null)
+            // An open chest is skipped once the cart step has moved something, so that part stands.
+            if (ship.Inventory.NrOfItemsIncludingStacks() > 0 && crane != null && crane.Inventory != null &&
+                !(total.MovedItems > 0 && IsContainerBusy(crane.Container)))
             {
-                // If the chest is open, the result is a busy failure, whatever the cart step
-                // moved.
+                // If the chest is open and the cart step moved nothing, the result is a busy
+                // failure.
                 if (IsContainerBusy(crane.Container))
                     return CargoTransferResult.Fail("$piece_crane_cargo_busy_DO");
 

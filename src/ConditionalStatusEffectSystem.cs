@@ -1097,6 +1097,10 @@ namespace Artisan_Mastery
                 if (!seman.HaveStatusEffect(rule.RequiredSEHash))
                 {
                     baseResults[rule.Id] = false;
+                    // The rule's cached scan results are dropped with its effect, so an outdated
+                    // result is not used when the effect comes back before the next scan.
+                    for (int j = 0; j < rule.Conditions.Count; j++)
+                        state.SpatialConditionResults.Remove(rule.Conditions[j].RuntimeKey);
                     continue;
                 }
 

@@ -549,6 +549,10 @@ namespace Artisan_Mastery
                 changedCount,
                 totalCount,
                 errors.Count));
+
+            // The errors are thrown on, so the caller does not record the version as handled.
+            if (errors.Count > 0)
+                throw new AggregateException(errors);
         }
 
         public static void MarkCurrentVersionHandled()

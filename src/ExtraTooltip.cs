@@ -587,8 +587,8 @@ namespace Artisan_Mastery
         }
 
         /// <summary>
-        /// Prefers the drop prefab; otherwise falls back to looking up an item prefab by
-        /// m_shared.m_name. Returns empty when neither resolves, which skips the tooltip.
+        /// Prefers the drop prefab; otherwise falls back to the item prefab whose shared data has
+        /// the same m_shared.m_name. Returns empty when neither resolves, which skips the tooltip.
         /// </summary>
         private static string GetItemPrefabName(ItemDrop.ItemData item)
         {
@@ -601,7 +601,7 @@ namespace Artisan_Mastery
             if (item.m_shared != null && !string.IsNullOrEmpty(item.m_shared.m_name))
             {
                 UnityEngine.GameObject prefab = ObjectDB.instance != null
-                    ? ObjectDB.instance.GetItemPrefab(item.m_shared.m_name)
+                    ? ObjectDB.instance.m_items.Find(p => p != null && p.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name == item.m_shared.m_name)
                     : null;
 
                 if (prefab != null)

@@ -531,7 +531,7 @@ public static class RandomSpeakShip
         // если рега уже была. Поэтому здесь всегда глушим исключения.
         try
         {
-            shipZnv.Register<string>(RpcAnnounce, RPC_Announce);
+            shipZnv.Register<string>(RpcAnnounce, (sender, localizationKey) => RPC_Announce(shipZnv, sender, localizationKey));
         }
         catch
         {
@@ -540,12 +540,10 @@ public static class RandomSpeakShip
     }
 
     /// <summary>
-    /// Runs on every client that gets the broadcast. The RPC carries no ship id, so the line is
-    /// shown on the nearest ShipGalleon_DO within 25 m of the local player, which can be a
-    /// different galleon when two are close. Players farther than 25 m from any galleon see
-    /// nothing.
+    /// Runs on every client that gets the broadcast, and shows the line on the galleon whose view
+    /// received it.
     /// </summary>
-    private static void RPC_Announce(long sender, string localizationKey)
+    private static void RPC_Announce(ZNetView shipZnv, long sender, string localizationKey)
     {
         try
         {
@@ -554,11 +552,7 @@ public static class RandomSpeakShip
             if (!_announcerEnabled) return;
             if (string.IsNullOrEmpty(localizationKey)) return;
 
-            Player lp = Player.m_localPlayer;
-            if (lp == null) return;
-
-            ZNetView shipZnv = FindClosestShipZNetView(lp.transform.position, 25f);
-            if (shipZnv == null) return;
+            if (Player.m_localPlayer == null) return;
 
             ShowAnnounceLocally(shipZnv, localizationKey);
             return;
@@ -567,44 +561,6 @@ public static class RandomSpeakShip
         {
             Debug.LogError($"{LogPrefix} RPC_Announce exception: {e}");
         }
-    }
-
-    /// <summary>
-    /// Linear scan of every ZNetView in the scene; costs grow with scene size, and it runs once per
-    /// received announcement. Comparing squared distances avoids a square root; ties keep the first
-    /// found.
-    /// </summary>
-    private static ZNetView FindClosestShipZNetView(Vector3 pos, float maxDist)
-    {
-        ZNetView best = null;
-        float bestSqr = maxDist * maxDist;
-
-        try
-        {
-            ZNetView[] all = UnityEngine.Object.FindObjectsOfType<ZNetView>();
-            if (all == null) return null;
-
-            foreach (ZNetView z in all)
-            {
-                if (z == null) continue;
-                if (!z.IsValid()) continue;
-
-                string prefab = Utils.GetPrefabName(z.gameObject);
-                if (!string.Equals(prefab, ShipParentPrefabName, StringComparison.Ordinal)) continue;
-
-                float d = (z.transform.position - pos).sqrMagnitude;
-                if (d >= bestSqr) continue;
-
-                bestSqr = d;
-                best = z;
-            }
-        }
-        catch
-        {
-            return best;
-        }
-
-        return best;
     }
 
     private static void ShowAnnounceLocally(ZNetView shipZnv, string localizationKey)

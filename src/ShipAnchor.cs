@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -531,7 +532,11 @@ namespace Artisan_Mastery
             if (RuntimeByShipId.TryGetValue(shipId, out AnchorRuntime rt))
                 return rt;
 
-            // Create new
+            // Create new. Entries of ships that have since been unloaded or destroyed are dropped
+            // first, so the cache holds only live ships.
+            foreach (int deadId in RuntimeByShipId.Where(p => p.Value.Ship == null).Select(p => p.Key).ToList())
+                RuntimeByShipId.Remove(deadId);
+
             ZNetView nview = Ship_m_nview(ship);
 
             rt = new AnchorRuntime

@@ -97,7 +97,9 @@ internal sealed class ShipHiddenContainerRoot : MonoBehaviour
     private void Start()
     {
         // The stable id is assigned in Start, after Awake, so the ship ZNetView is already set up.
-        EnsureShipStableId();
+        // Only the ship's owner assigns it, so another peer never takes the ship over.
+        if (_shipNView != null && _shipNView.IsValid() && _shipNView.IsOwner())
+            EnsureShipStableId();
     }
 
     private void OnDestroy()

@@ -240,9 +240,11 @@ namespace Artisan_Mastery
                         {
                             DevLog.Warn("[ShipUpgradeRemoveButton] Refund add failed (client): " + ids[i]);
                             p.Message(MessageHud.MessageType.Center, MsgRemoveNoSpace);
-                            // The loop stops at the first failed add, so the remaining items are
-                            // not given.
-                            break;
+                            // The flags are already cleared, so a refund that does not fit is
+                            // dropped at the player's feet rather than lost.
+                            GameObject drop = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(ids[i]) : null;
+                            if (drop != null)
+                                UnityEngine.Object.Instantiate(drop, p.transform.position + Vector3.up, Quaternion.identity);
                         }
                     }
                 }

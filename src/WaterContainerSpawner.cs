@@ -1843,9 +1843,9 @@ LogSpawn($"server TrySpawn SUMMARY prefab={def.Prefab} volumesTotal={wvTotalForS
                 if (def == null || string.IsNullOrEmpty(def.Prefab)) continue;
 
                 int sectorIndex = 0;
-                // PurgeZdos is shared with the purge pass. This scan uses it and clears it on
-                // exit; the purge pass clears it again whenever it starts a cycle.
-                PurgeZdos.Clear();
+                // The scan has a list of its own, so a purge walk still in progress across ticks
+                // keeps what it has collected in PurgeZdos.
+                WorldCountZdos.Clear();
                 bool complete = false;
                 int guard = 0;
 
@@ -1854,22 +1854,22 @@ LogSpawn($"server TrySpawn SUMMARY prefab={def.Prefab} volumesTotal={wvTotalForS
                     // The guard of 10000 iterations bounds the sector walk. If it runs out, counts
                     // are taken from the part collected so far.
                     for (; !complete && guard < 10000; guard++)
-                        complete = ZDOMan.instance.GetAllZDOsWithPrefabIterative(def.Prefab, PurgeZdos, ref sectorIndex);
+                        complete = ZDOMan.instance.GetAllZDOsWithPrefabIterative(def.Prefab, WorldCountZdos, ref sectorIndex);
                 }
                 catch
                 {
                     // If the global scan throws, counts come only from loaded instances, which can
                     // undercount unloaded ones until the next successful rescan.
                     EnsureWorldCounts_LoadedFallback();
-                    PurgeZdos.Clear();
+                    WorldCountZdos.Clear();
                     LogPerf("WorldCounts RESCAN_FALLBACK reason=" + reason + " note=iterativeFailed");
                     return;
                 }
 
                 int alive = 0;
-                for (int j = 0; j < PurgeZdos.Count; j++)
+                for (int j = 0; j < WorldCountZdos.Count; j++)
                 {
-                    ZDO zdo = PurgeZdos[j];
+                    ZDO zdo = WorldCountZdos[j];
                     if (zdo is null) continue;
 
                     int killed = 0;
@@ -1880,10 +1880,10 @@ LogSpawn($"server TrySpawn SUMMARY prefab={def.Prefab} volumesTotal={wvTotalForS
 
                 WorldCounts[def.Prefab] = alive;
                 prefabsScanned++;
-                scannedZdos += PurgeZdos.Count;
+                scannedZdos += WorldCountZdos.Count;
             }
 
-            PurgeZdos.Clear();
+            WorldCountZdos.Clear();
             LogPerf($"WorldCounts RESCAN_OK reason={reason} interval={WorldCountRescanInterval_Seconds:0} prefabs={prefabsScanned} scannedZdos={scannedZdos}");
         }
 
@@ -2884,6 +2884,9 @@ EnsureServerOwnership(nvMaybe, zdo, "MarkKilled(" + reason + ")");
             AccessTools.Field(typeof(Container), "m_nview");
 
         private static readonly System.Collections.Generic.List<ZDO> PurgeZdos =
+            new System.Collections.Generic.List<ZDO>(256);
+
+        private static readonly System.Collections.Generic.List<ZDO> WorldCountZdos =
             new System.Collections.Generic.List<ZDO>(256);
 
         /// <summary>

@@ -114,6 +114,14 @@ namespace Artisan_Mastery
                 return;
             }
 
+            // A local player who died or logged out inside never sends an exit, so the count
+            // starts over once there is no local player.
+            if (_insideCount > 0 && Player.m_localPlayer == null)
+            {
+                _insideCount = 0;
+                _targetEnabled = false;
+            }
+
             if (Time.time < _nextApplyTime)
             {
                 return;
